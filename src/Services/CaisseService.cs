@@ -401,8 +401,8 @@ public static class CaisseService
         return cmd.ExecuteScalar() is long l ? l : 0;
     }
 
-    /// <summary>Chiffre d'affaires (vente / coût d'achat) par mois, « YYYY-MM » → (ca, cout).</summary>
-    public static Dictionary<string, (decimal ca, decimal cout)> TotauxParMois()
+    /// <summary>Chiffre d'affaires (vente / coût d'achat) par mois, « YYYY-MM » → (VenteTotale, Capital).</summary>
+    public static Dictionary<string, (decimal VenteTotale, decimal Capital)> TotauxParMois()
     {
         var map = new Dictionary<string, (decimal, decimal)>();
         using var conn = Ouvrir();

@@ -69,7 +69,7 @@ public static class PhotoProduit
     {
         try
         {
-            IImage? image = null;
+            Microsoft.Maui.Graphics.IImage? image = null;
             var service = new W2DImageLoadingService();
             image = service.FromStream(source);
             if (image == null) return false;

@@ -48,3 +48,14 @@ public class HistoriqueAchatModel
     public string Acheteur { get; set; } = string.Empty;
     public decimal MontantTotalGlobal { get; set; }
 }
+
+/// <summary>
+/// One stored line of a purchase, shown as read on the purchase detail page.
+/// </summary>
+public class DetailLigneModel
+{
+    public string ProduitNom { get; set; } = string.Empty;
+    public int Quantite { get; set; }
+    public decimal PrixUnitaire { get; set; }
+    public decimal MontantLigne { get; set; }
+}

@@ -1,69 +1,14 @@
-using BeltaZo.ViewModels;
 using Microsoft.Maui.Devices;
 
 namespace BeltaZo.Views;
 
 public partial class CaissePage : ContentPage
 {
-    public CaissePage(CaissePageViewModel vm)
-    {
-        // A failure here is reported as an alert instead of crashing, but the page may then show
-        // without its layout or binding context.
-        try
-        {
-            InitializeComponent();
-            BindingContext = vm;
-        }
-        catch (Exception ex)
-        {
-            DiagnosticsApp.Alert("Init CaissePage", ex.Message);
-        }
-    }
-
-
-    /// <summary>
-    /// A display change, such as a rotation, asks the view model to recompute its columns; errors
-    /// are swallowed so a resize never interrupts the till.
-    /// </summary>
-    private void OnDeviceDisplayInfoChanged(object? sender, System.EventArgs e)
-    {
-        try
-        {
-            if (BindingContext is CaissePageViewModel vm)
-                vm.RafraichirColonnes();
-        }
-        catch { }
-    }
-
-    private void BtnPlus_Clicked(object? sender, System.EventArgs e)
-    {
-        try
-        {
-            // The button's binding context is the row's item, inherited from the template root;
-            // anything else is ignored rather than failing.
-            if ((sender as Button)?.BindingContext is PanierItemViewModel item)
-                item.IncrementerCommand.Execute(null);
-        }
-        catch (Exception ex) { DiagnosticsApp.Alert("BtnPlus_Clicked", ex.Message); }
-    }
-
-    private void BtnMoins_Clicked(object? sender, System.EventArgs e)
-    {
-        try
-        {
-            if ((sender as Button)?.BindingContext is PanierItemViewModel item)
-                item.DecrementerCommand.Execute(null);
-        }
-        catch (Exception ex) { DiagnosticsApp.Alert("BtnMoins_Clicked", ex.Message); }
-    }
-
     /// <summary>
     /// Each row is built in code by this factory, so every row gets its own controls and its own
     /// Clicked handlers.
     /// </summary>
-    private DataTemplate CreerModeleLignePanier() => new DataTemplate(CreerLignePanier);
-
-    private View CreerLignePanier()
+    private View CreerModeleLigneTicket()
     {
         var ligne = new VerticalStackLayout();
 
@@ -171,6 +116,155 @@ public partial class CaissePage : ContentPage
         ligne.Children.Add(separation);
 
         return ligne;
+    }
+
+    /// <summary>
+    /// Tile of one team member on the sign-in panel; a tap picks the member for the PIN.
+    /// </summary>
+    private View CreerModeleMembre()
+    {
+        var initiale = new Label
+        {
+            FontSize = 22,
+            FontAttributes = FontAttributes.Bold,
+            HorizontalOptions = LayoutOptions.Center,
+            VerticalOptions = LayoutOptions.Center
+        };
+        initiale.SetBinding(Label.TextProperty, new Binding("Initiale"));
+        initiale.SetValue(Label.TextColorProperty, Ressource("VertFonce"));
+
+        var nom = new Label
+        {
+            FontSize = 15,
+            FontAttributes = FontAttributes.Bold,
+            HorizontalTextAlignment = TextAlignment.Center,
+            LineBreakMode = LineBreakMode.TailTruncation
+        };
+        nom.SetBinding(Label.TextProperty, new Binding("Nom"));
+        nom.SetValue(Label.TextColorProperty, Ressource("Texte"));
+
+        var role = new Label
+        {
+            FontSize = 12,
+            HorizontalTextAlignment = TextAlignment.Center
+        };
+        role.SetBinding(Label.TextProperty, new Binding("RoleTexte"));
+        role.SetValue(Label.TextColorProperty, Ressource("Texte2"));
+
+        var icone = new Border { HorizontalOptions = LayoutOptions.Center, Content = initiale };
+        icone.SetValue(VisualElement.StyleProperty, Ressource("IconeRonde"));
+
+        var tuile = new Border
+        {
+            WidthRequest = 150,
+            Margin = new Thickness(0, 0, 10, 10),
+            Padding = new Thickness(14),
+            Content = new VerticalStackLayout { Spacing = 6, Children = { icone, nom, role } }
+        };
+        tuile.SetValue(VisualElement.StyleProperty, Ressource("Carte"));
+        var tap = new TapGestureRecognizer();
+        tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+        tap.Tapped += Membre_Tapped;
+        tuile.GestureRecognizers.Add(tap);
+        return tuile;
+    }
+
+    /// <summary>
+    /// Card of one product: photo or initial, name, stock, then the price, or the Dose and Btl
+    /// buttons for a product sold by the dose. A tap on the card adds it to the ticket.
+    /// </summary>
+    private View CreerModeleProduit()
+    {
+        var image = new Image { Aspect = Aspect.AspectFit, Margin = new Thickness(6) };
+        image.SetBinding(Image.SourceProperty, new Binding("CheminImage"));
+        image.SetBinding(IsVisibleProperty, new Binding("AvecImage"));
+
+        var initiale = new Label
+        {
+            FontSize = 34,
+            FontAttributes = FontAttributes.Bold,
+            HorizontalOptions = LayoutOptions.Center,
+            VerticalOptions = LayoutOptions.Center
+        };
+        initiale.SetBinding(Label.TextProperty, new Binding("Initiale"));
+        initiale.SetBinding(IsVisibleProperty, new Binding("SansImage"));
+        initiale.SetValue(Label.TextColorProperty, Ressource("Texte3"));
+
+        var zoneImage = new Grid
+        {
+            HeightRequest = DeviceInfo.Idiom == DeviceIdiom.Phone ? 96 : 118,
+            Children = { image, initiale }
+        };
+        zoneImage.SetValue(VisualElement.BackgroundColorProperty, Ressource("Fond"));
+        var fondPhoto = new DataTrigger(typeof(Grid)) { Binding = new Binding("AvecImage"), Value = true };
+        fondPhoto.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Colors.Black });
+        zoneImage.Triggers.Add(fondPhoto);
+
+        var nom = new Label
+        {
+            FontSize = 14,
+            FontAttributes = FontAttributes.Bold,
+            MaxLines = 2,
+            LineBreakMode = LineBreakMode.TailTruncation
+        };
+        nom.SetBinding(Label.TextProperty, new Binding("Nom"));
+        nom.SetValue(Label.TextColorProperty, Ressource("Texte"));
+
+        var stock = new Label { FontSize = 11 };
+        stock.SetBinding(Label.TextProperty, new Binding("StockTexte"));
+        stock.SetValue(Label.TextColorProperty, Ressource("Texte3"));
+
+        var prix = new Label();
+        prix.SetValue(VisualElement.StyleProperty, Ressource("MontantVert"));
+        prix.FontSize = 15;
+        prix.SetBinding(Label.TextProperty, new Binding("PrixTexte"));
+        prix.SetBinding(IsVisibleProperty, new Binding("SansDose"));
+
+        var btnDose = new Button { FontSize = 12, Padding = new Thickness(4, 0) };
+        btnDose.SetValue(VisualElement.StyleProperty, Ressource("BoutonPetit"));
+        btnDose.SetBinding(Button.TextProperty, new Binding("BoutonDose"));
+        btnDose.SetBinding(Button.CommandParameterProperty, new Binding("."));
+        btnDose.Clicked += BtnDose_Clicked;
+
+        var btnBouteille = new Button { FontSize = 12, Padding = new Thickness(4, 0) };
+        btnBouteille.SetValue(VisualElement.StyleProperty, Ressource("BoutonPetitNeutre"));
+        btnBouteille.SetBinding(Button.TextProperty, new Binding("BoutonBouteille"));
+        btnBouteille.SetBinding(Button.CommandParameterProperty, new Binding("."));
+        btnBouteille.Clicked += BtnBouteille_Clicked;
+        Grid.SetColumn(btnBouteille, 1);
+
+        var boutons = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
+            ColumnSpacing = 6,
+            Children = { btnDose, btnBouteille }
+        };
+        boutons.SetBinding(IsVisibleProperty, new Binding("AvecDose"));
+
+        var carte = new Border
+        {
+            Padding = new Thickness(0),
+            Content = new VerticalStackLayout
+            {
+                Spacing = 0,
+                Children =
+                {
+                    zoneImage,
+                    new VerticalStackLayout
+                    {
+                        Padding = new Thickness(10, 8, 10, 10),
+                        Spacing = 4,
+                        Children = { nom, stock, prix, boutons }
+                    }
+                }
+            }
+        };
+        carte.SetValue(VisualElement.StyleProperty, Ressource("Carte"));
+        var tap = new TapGestureRecognizer();
+        tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+        tap.Tapped += Produit_Tapped;
+        carte.GestureRecognizers.Add(tap);
+        return carte;
     }
 
     /// <summary>

@@ -138,7 +138,7 @@ public partial class SuiviPage : ContentPage
             await LicenceService.VerifierEnLigneAsync();
         }
 
-        (bool ok, string message) = await SyncService.SynchroniserAsync(force: true);
+        (bool ok, string message) = await SyncService.SynchroniserAsync(forcer: true);
 
         Indicateur.IsVisible = Indicateur.IsRunning = false;
         BtnEnvoyer.IsEnabled = true;
@@ -179,7 +179,7 @@ public partial class SuiviPage : ContentPage
 
         // On pousse les chiffres immédiatement plutôt que d'attendre
         // la prochaine vérification, pour que « c'est branché » soit certain.
-        _ = SyncService.SynchroniserAsync(force: true);
+        _ = SyncService.SynchroniserAsync(forcer: true);
     }
 
     /// <summary>
