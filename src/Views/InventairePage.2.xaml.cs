@@ -226,6 +226,12 @@ public partial class InventairePage : ContentPage
         LayoutValidationDefinitive.IsVisible = true;
     }
 
+    private void BtnModeControle_Click(object sender, EventArgs e)
+    {
+        _modeControle = !_modeControle;
+        AppliquerMode();
+    }
+
     private void BtnModifier_Click(object sender, EventArgs e)
     {
         SaisieActive = true;
