@@ -220,17 +220,18 @@ public partial class CaissePage : ContentPage
         prix.SetBinding(Label.TextProperty, new Binding("PrixTexte"));
         prix.SetBinding(IsVisibleProperty, new Binding("SansDose"));
 
-        var btnDose = new Button { FontSize = 12, Padding = new Thickness(4, 0) };
-        btnDose.SetValue(VisualElement.StyleProperty, Ressource("BoutonPetit"));
-        btnDose.SetBinding(Button.TextProperty, new Binding("BoutonDose"));
-        btnDose.SetBinding(Button.CommandParameterProperty, new Binding("."));
-        btnDose.Clicked += BtnDose_Clicked;
-
-        var btnBouteille = new Button { FontSize = 12, Padding = new Thickness(4, 0) };
-        btnBouteille.SetValue(VisualElement.StyleProperty, Ressource("BoutonPetitNeutre"));
-        btnBouteille.SetBinding(Button.TextProperty, new Binding("BoutonBouteille"));
-        btnBouteille.SetBinding(Button.CommandParameterProperty, new Binding("."));
-        btnBouteille.Clicked += BtnBouteille_Clicked;
+        // Dose and Btl buttons differ only in style, text and handler; both carry the product.
+        Button BoutonUnite(string style, string texte, EventHandler clic)
+        {
+            var bouton = new Button { FontSize = 12, Padding = new Thickness(4, 0) };
+            bouton.SetValue(VisualElement.StyleProperty, Ressource(style));
+            bouton.SetBinding(Button.TextProperty, new Binding(texte));
+            bouton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            bouton.Clicked += clic;
+            return bouton;
+        }
+        var btnDose = BoutonUnite("BoutonPetit", "BoutonDose", BtnDose_Clicked);
+        var btnBouteille = BoutonUnite("BoutonPetitNeutre", "BoutonBouteille", BtnBouteille_Clicked);
         Grid.SetColumn(btnBouteille, 1);
 
         var boutons = new Grid

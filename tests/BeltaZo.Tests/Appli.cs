@@ -1,4 +1,6 @@
 using BeltaZo.Hote;
+using BeltaZo.Services;
+using Microsoft.Data.Sqlite;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -47,4 +49,28 @@ public static class Appli
             Thread.Sleep(20);
         }
     }
+
+    /// <summary>Runs SQL on the app's database (test data and checks) and returns the first value.</summary>
+    public static object? Sql(string sql, params (string, object)[] valeurs)
+    {
+        using var conn = Data.DatabaseHelper.GetConnection();
+        conn.Open();
+        using var cmd = new SqliteCommand(sql, conn);
+        foreach (var (k, v) in valeurs) cmd.Parameters.AddWithValue(k, v);
+        return cmd.ExecuteScalar();
+    }
+
+    /// <summary>Stores a product as AjouterProduitPage does: the row, then its bar options.</summary>
+    public static long Produit(string nom, decimal prix, decimal prixCasier, int casier, decimal stock, int doses = 0, decimal prixDose = 0)
+    {
+        Sql("INSERT INTO Produits (Nom, PrixVente, PrixAchatCasier, TypeCasier, StockInitial, EstSupprime) VALUES (@n, @p, @c, @t, @s, 0)",
+            ("@n", nom), ("@p", prix), ("@c", prixCasier), ("@t", casier), ("@s", stock));
+        long id = CaisseService.DernierProduitAjoute();
+        if (doses > 0)
+            CaisseService.EnregistrerOptions(id, new CaisseService.OptionsBar { VenteDose = true, DosesParBouteille = doses, PrixDose = prixDose });
+        return id;
+    }
+
+    public static Button Bouton(Element racine, string texte)
+        => racine.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == texte);
 }

@@ -6,6 +6,8 @@ using BeltaZo.Views;
 using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Controls.Internals;
 
+using static BeltaZo.Tests.Appli;
+
 namespace BeltaZo.Tests;
 
 /// <summary>Team, till, daily sales and credits, driven from their screens (jobs 11 to 14).</summary>
@@ -252,17 +254,6 @@ public class CaisseTests
         CaisseService.Deconnecter();
     }
 
-    /// <summary>Stores a product as AjouterProduitPage does: the row, then its bar options.</summary>
-    private static long Produit(string nom, decimal prix, decimal prixCasier, int casier, decimal stock, int doses = 0, decimal prixDose = 0)
-    {
-        Sql("INSERT INTO Produits (Nom, PrixVente, PrixAchatCasier, TypeCasier, StockInitial, EstSupprime) VALUES (@n, @p, @c, @t, @s, 0)",
-            ("@n", nom), ("@p", prix), ("@c", prixCasier), ("@t", casier), ("@s", stock));
-        long id = CaisseService.DernierProduitAjoute();
-        if (doses > 0)
-            CaisseService.EnregistrerOptions(id, new CaisseService.OptionsBar { VenteDose = true, DosesParBouteille = doses, PrixDose = prixDose });
-        return id;
-    }
-
     private static View Carte(CollectionView liste, long id)
     {
         var carte = (View)liste.ItemTemplate.CreateContent();
@@ -287,19 +278,4 @@ public class CaisseTests
     }
 
     private static T Champ<T>(object page, string nom) => (T)page.GetType().GetField(nom, Prive)!.GetValue(page)!;
-
-    private static Button Bouton(Element racine, string texte)
-        => Descendants(racine).OfType<Button>().Single(b => b.Text == texte);
-
-    private static IEnumerable<Element> Descendants(Element e)
-        => new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
-
-    private static object? Sql(string sql, params (string, object)[] valeurs)
-    {
-        using var conn = Data.DatabaseHelper.GetConnection();
-        conn.Open();
-        using var cmd = new SqliteCommand(sql, conn);
-        foreach (var (k, v) in valeurs) cmd.Parameters.AddWithValue(k, v);
-        return cmd.ExecuteScalar();
-    }
 }

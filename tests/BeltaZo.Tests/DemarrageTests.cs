@@ -45,12 +45,9 @@ public class DemarrageTests
 
     private static int Achat()
     {
-        using var conn = Data.DatabaseHelper.GetConnection();
-        conn.Open();
         // A daily report's lines only exist once "Point du jour" has saved one; this page opens from it.
-        new SqliteCommand("CREATE TABLE IF NOT EXISTS LignesBilanJournee (Id INTEGER PRIMARY KEY AUTOINCREMENT, BilanId INTEGER, NomProduit TEXT, QuantiteVendue DECIMAL, MontantVendu DECIMAL, StockRestant DECIMAL)", conn).ExecuteNonQuery();
-        using var cmd = new SqliteCommand("INSERT INTO Achats (DateAchat, Fournisseur, MontantTotal) VALUES ('2026-01-01', 'Brasserie', 0); SELECT last_insert_rowid();", conn);
-        return Convert.ToInt32(cmd.ExecuteScalar());
+        Appli.Sql("CREATE TABLE IF NOT EXISTS LignesBilanJournee (Id INTEGER PRIMARY KEY AUTOINCREMENT, BilanId INTEGER, NomProduit TEXT, QuantiteVendue DECIMAL, MontantVendu DECIMAL, StockRestant DECIMAL)");
+        return Convert.ToInt32(Appli.Sql("INSERT INTO Achats (DateAchat, Fournisseur, MontantTotal) VALUES ('2026-01-01', 'Brasserie', 0); SELECT last_insert_rowid();"));
     }
 }
 

@@ -5,6 +5,8 @@ using BeltaZo.Views;
 using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Controls.Internals;
 
+using static BeltaZo.Tests.Appli;
+
 namespace BeltaZo.Tests;
 
 /// <summary>Products, purchases, stock, point du jour, history and monthly report, driven from their screens.</summary>
@@ -37,7 +39,7 @@ public class GestionTests
         Assert.Equal("Confirmation", Alerte(liste, true).Title);
         Assert.Equal("Succès", Alerte(liste).Title);
         Assert.DoesNotContain(liste.ListeProduits, p => p.Nom == nom);
-        Assert.Equal(1L, Scalaire("SELECT EstSupprime FROM Produits WHERE Nom = @n", nom));
+        Assert.Equal(1L, Sql("SELECT EstSupprime FROM Produits WHERE Nom = @n", ("@n", nom)));
         Assert.DoesNotContain(Appli.Afficher(new StockPage()).ListeStock, p => p.Nom == nom);
         Assert.DoesNotContain(Appli.Afficher(new AchatsPage()).ListeProduitsAchats, p => p.Nom == nom);
         Assert.DoesNotContain(CaisseService.Produits(), p => p.Nom == nom);
@@ -64,7 +66,7 @@ public class GestionTests
             if (!reponse) Assert.Equal("Non, je corrige", alerte.Cancel);
             Assert.Null(Dialogues.EnAttente(page));
         }
-        Assert.Equal(0L, Scalaire("SELECT COUNT(*) FROM Produits WHERE Nom = @n", nom));
+        Assert.Equal(0L, Sql("SELECT COUNT(*) FROM Produits WHERE Nom = @n", ("@n", nom)));
     }
 
     [Fact]
@@ -74,14 +76,14 @@ public class GestionTests
         long id = Produit(nom, 500, 9000, 24, 10);
         var page = Appli.Afficher(new NavigationPage(new AchatsPage()));
         var achats = (AchatsPage)page.CurrentPage;
-        long avant = (long)Scalaire("SELECT COUNT(*) FROM Achats")!;
+        long avant = (long)Sql("SELECT COUNT(*) FROM Achats")!;
 
         Bouton(achats, "Valider l'achat").SendClicked();
         Assert.Contains("fournisseur", Alerte(achats).Message);
         Saisir(achats, ("TxtFournisseur", "Brasserie"), ("TxtAcheteur", "Awa"));
         Bouton(achats, "Valider l'achat").SendClicked();
         Assert.Contains("au moins une quantité", Alerte(achats).Message);
-        Assert.Equal(avant, Scalaire("SELECT COUNT(*) FROM Achats"));
+        Assert.Equal(avant, Sql("SELECT COUNT(*) FROM Achats"));
 
         var ligne = Assert.Single(achats.ListeProduitsAchats, p => p.Nom == nom);
         Taper(Appli.Element<CollectionView>(achats, "listeAchatsProduits"), ligne, "2");
@@ -90,7 +92,7 @@ public class GestionTests
         Bouton(achats, "Valider l'achat").SendClicked();
         Assert.Equal("Succès", Alerte(achats).Title);
 
-        Assert.Equal(58m, Convert.ToDecimal(Scalaire("SELECT StockInitial FROM Produits WHERE Id = @n", id)));
+        Assert.Equal(58m, Convert.ToDecimal(Sql("SELECT StockInitial FROM Produits WHERE Id = @n", ("@n", id))));
         var historique = achats.ListeHistoriqueAchats.First();
         Assert.Equal((18000m, "Brasserie", "Awa"), (historique.MontantTotalGlobal, historique.Fournisseur, historique.Acheteur));
         Assert.Equal("0 casier", Appli.Element<Label>(achats, "LblNbCasiers").Text);
@@ -134,11 +136,11 @@ public class GestionTests
         Appli.Element<Button>(page, "BtnEnregistrerDefinitif").SendClicked();
         Assert.Equal("Succès", Alerte(page).Title);
 
-        Assert.Equal("20|10000", Scalaire("SELECT QuantiteVendue || '|' || MontantTotal FROM Ventes WHERE ProduitId = @n", id));
-        Assert.Equal(40m, Convert.ToDecimal(Scalaire("SELECT StockInitial FROM Produits WHERE Id = @n", id)));
-        Assert.Equal($"Manquant de {-500:N0} FCFA|10000|9500", Scalaire("SELECT StatutCaisse || '|' || VenteTotale || '|' || SommeRecue FROM BilansJournee WHERE Responsable = @n", responsable));
-        Assert.Equal("20|10000|40", Scalaire(@"SELECT L.QuantiteVendue || '|' || L.MontantVendu || '|' || L.StockRestant FROM LignesBilanJournee L
-                                                JOIN BilansJournee B ON B.Id = L.BilanId WHERE B.Responsable = @n AND L.NomProduit = @v", responsable, nom));
+        Assert.Equal("20|10000", Sql("SELECT QuantiteVendue || '|' || MontantTotal FROM Ventes WHERE ProduitId = @n", ("@n", id)));
+        Assert.Equal(40m, Convert.ToDecimal(Sql("SELECT StockInitial FROM Produits WHERE Id = @n", ("@n", id))));
+        Assert.Equal($"Manquant de {-500:N0} FCFA|10000|9500", Sql("SELECT StatutCaisse || '|' || VenteTotale || '|' || SommeRecue FROM BilansJournee WHERE Responsable = @n", ("@n", responsable)));
+        Assert.Equal("20|10000|40", Sql(@"SELECT L.QuantiteVendue || '|' || L.MontantVendu || '|' || L.StockRestant FROM LignesBilanJournee L
+                                                JOIN BilansJournee B ON B.Id = L.BilanId WHERE B.Responsable = @n AND L.NomProduit = @v", ("@n", responsable), ("@v", nom)));
     }
 
     [Fact]
@@ -147,7 +149,7 @@ public class GestionTests
         string nom = Nom();
         long id = Produit(nom, 500, 9000, 24, 60);
         string ecrits = "SELECT (SELECT COUNT(*) FROM BilansJournee) || '|' || (SELECT COUNT(*) FROM Ventes) || '|' || (SELECT StockInitial FROM Produits WHERE Id = @n)";
-        var avant = Scalaire(ecrits, id);
+        var avant = Sql(ecrits, ("@n", id));
         foreach (var (reste, message) in new[] { ("", "au moins un produit"), ("61", "ne peut pas être supérieur au stock théorique") })
         {
             var page = Appli.Afficher(new InventairePage());
@@ -156,7 +158,7 @@ public class GestionTests
             Appli.Element<Button>(page, "BtnValiderPoint").SendClicked();
             Appli.Element<Button>(page, "BtnEnregistrerDefinitif").SendClicked();
             Assert.Contains(message, Alerte(page).Message);
-            Assert.Equal(avant, Scalaire(ecrits, id));
+            Assert.Equal(avant, Sql(ecrits, ("@n", id)));
         }
     }
 
@@ -176,9 +178,9 @@ public class GestionTests
         Appli.Element<Button>(page, "BtnEnregistrerDefinitif").SendClicked();
         Assert.Contains("Inventaire de contrôle", Alerte(page).Message);
 
-        Assert.Equal(0L, Scalaire("SELECT COUNT(*) FROM Ventes WHERE ProduitId = @n", id));
-        Assert.Equal(50m, Convert.ToDecimal(Scalaire("SELECT StockInitial FROM Produits WHERE Id = @n", id)));
-        Assert.Equal($"Inventaire de contrôle : pertes {5000:N0} FCFA", Scalaire("SELECT StatutCaisse FROM BilansJournee WHERE Responsable = @n", responsable));
+        Assert.Equal(0L, Sql("SELECT COUNT(*) FROM Ventes WHERE ProduitId = @n", ("@n", id)));
+        Assert.Equal(50m, Convert.ToDecimal(Sql("SELECT StockInitial FROM Produits WHERE Id = @n", ("@n", id))));
+        Assert.Equal($"Inventaire de contrôle : pertes {5000:N0} FCFA", Sql("SELECT StatutCaisse FROM BilansJournee WHERE Responsable = @n", ("@n", responsable)));
         Assert.DoesNotContain(Appli.Afficher(new BilanMensuelPage()).ListeBilanMensuel, m => m.CleTri == "2004-07");
     }
 
@@ -215,9 +217,9 @@ public class GestionTests
         Bouton(achats, "Valider l'achat").SendClicked();
         Alerte(achats);
         // A till order of that month (the till dates its orders now).
-        Scalaire(@"INSERT INTO Commandes (DateHeure, ServeurNom, Total, ModePaiement) VALUES ('2006-03-14 12:00:00', 'Awa', 3000, 'especes');
+        Sql(@"INSERT INTO Commandes (DateHeure, ServeurNom, Total, ModePaiement) VALUES ('2006-03-14 12:00:00', 'Awa', 3000, 'especes');
                    INSERT INTO LignesCommande (CommandeId, ProduitId, ProduitNom, Quantite, PrixUnitaire, SousTotal, CoutAchat)
-                   VALUES (last_insert_rowid(), @n, @v, 6, 500, 3000, 1000);", id, nom);
+                   VALUES (last_insert_rowid(), @n, @v, 6, 500, 3000, 1000);", ("@n", id), ("@v", nom));
 
         var bilan = new BilanMensuelPage();
         var nav = Appli.Afficher(new NavigationPage(bilan));
@@ -261,27 +263,10 @@ public class GestionTests
 
     private static string Nom() => "Flag " + Guid.NewGuid().ToString("N")[..8];
 
-    private static long Produit(string nom, decimal vente, decimal casier, int taille, decimal stock)
-        => (long)Scalaire(@"INSERT INTO Produits (Nom, PrixVente, PrixAchatCasier, TypeCasier, StockInitial, EstSupprime)
-                            VALUES (@n, @v, @c, @t, @s, 0); SELECT last_insert_rowid();", nom, vente, casier, taille, stock)!;
-
-    private static object? Scalaire(string sql, params object[] valeurs)
-    {
-        using var conn = Data.DatabaseHelper.GetConnection();
-        conn.Open();
-        using var cmd = new SqliteCommand(sql, conn);
-        var noms = new[] { "@n", "@v", "@c", "@t", "@s" };
-        for (int i = 0; i < valeurs.Length; i++) cmd.Parameters.AddWithValue(noms[i], valeurs[i]);
-        return cmd.ExecuteScalar();
-    }
-
     private static void Saisir(Page page, params (string nom, string texte)[] champs)
     {
         foreach (var (nom, texte) in champs) Appli.Element<Entry>(page, nom).Text = texte;
     }
-
-    private static Button Bouton(Element page, string texte)
-        => page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == texte);
 
     /// <summary>A CollectionView item as the list's template builds it.</summary>
     private static View Vue(CollectionView liste, object item)

@@ -3,6 +3,8 @@ using BeltaZo.Hote;
 using BeltaZo.Services;
 using BeltaZo.Views;
 
+using static BeltaZo.Tests.Appli;
+
 namespace BeltaZo.Tests;
 
 /// <summary>Subscription screen, licence rules, desktop shell and the background timers (jobs 2, 3, 4, 17).</summary>
@@ -10,9 +12,6 @@ public class LicenceEtShellTests
 {
     private const string PasDInternet = "Pas de connexion internet. Connectez la tablette puis réessayez.";
     private const string PrefJeton = "DTI_Licence_Jeton_v2";
-
-    internal static Button Bouton(Page page, string texte)
-        => page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == texte);
 
     [Fact]
     public void LEcranDAbonnementSansLicenceNiInternet()

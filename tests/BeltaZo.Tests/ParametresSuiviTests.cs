@@ -2,9 +2,8 @@ using System.Text.Json;
 using BeltaZo.Hote;
 using BeltaZo.Services;
 using BeltaZo.Views;
-using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Controls.Internals;
-using static BeltaZo.Tests.LicenceEtShellTests;
+using static BeltaZo.Tests.Appli;
 
 namespace BeltaZo.Tests;
 
@@ -116,28 +115,15 @@ public class ParametresSuiviTests
     public void LaCaisseDonneUnDocumentParJourEtCeluiDesCredits()
     {
         string client = "Client-" + Guid.NewGuid().ToString("N")[..8];
-        using (var conn = Data.DatabaseHelper.GetConnection())
-        {
-            conn.Open();
-            void Commande(string jour, double total, string mode, double cout, int annulee = 0)
-            {
-                using var cmd = new SqliteCommand(
-                    "INSERT INTO Commandes (DateHeure, ServeurNom, Total, ModePaiement, ClientNom, Annulee) VALUES (@d, 'Awa', @t, @m, @c, @a); " +
-                    "INSERT INTO LignesCommande (CommandeId, ProduitNom, Quantite, PrixUnitaire, SousTotal, CoutAchat) VALUES (last_insert_rowid(), 'Flag', 1, @t, @t, @k);", conn);
-                cmd.Parameters.AddWithValue("@d", jour + " 21:15:00");
-                cmd.Parameters.AddWithValue("@t", total);
-                cmd.Parameters.AddWithValue("@m", mode);
-                cmd.Parameters.AddWithValue("@c", mode == "credit" ? client : DBNull.Value);
-                cmd.Parameters.AddWithValue("@a", annulee);
-                cmd.Parameters.AddWithValue("@k", cout);
-                cmd.ExecuteNonQuery();
-            }
-            Commande("2003-02-14", 1000, "especes", 400);
-            Commande("2003-02-14", 2500, "mobile", 1000);
-            Commande("2003-02-14", 1500, "credit", 600);
-            Commande("2003-02-14", 9000, "especes", 3000, annulee: 1);
-            Commande("2003-02-15", 700, "especes", 300);
-        }
+        void Commande(string jour, double total, string mode, double cout, int annulee = 0)
+            => Sql("INSERT INTO Commandes (DateHeure, ServeurNom, Total, ModePaiement, ClientNom, Annulee) VALUES (@d, 'Awa', @t, @m, @c, @a); " +
+                   "INSERT INTO LignesCommande (CommandeId, ProduitNom, Quantite, PrixUnitaire, SousTotal, CoutAchat) VALUES (last_insert_rowid(), 'Flag', 1, @t, @t, @k);",
+                   ("@d", jour + " 21:15:00"), ("@t", total), ("@m", mode), ("@c", mode == "credit" ? client : DBNull.Value), ("@a", annulee), ("@k", cout));
+        Commande("2003-02-14", 1000, "especes", 400);
+        Commande("2003-02-14", 2500, "mobile", 1000);
+        Commande("2003-02-14", 1500, "credit", 600);
+        Commande("2003-02-14", 9000, "especes", 3000, annulee: 1);
+        Commande("2003-02-15", 700, "especes", 300);
 
         var documents = CaisseService.DocumentsPourSynchro();
         JsonElement Doc(string cle) => JsonDocument.Parse(documents[cle]).RootElement;
@@ -164,13 +150,8 @@ public class ParametresSuiviTests
         Assert.Equal(Path.Combine(PhotoProduit.Dossier, photo), PhotoProduit.CheminComplet(photo));
 
         string nom = "Photo-" + Guid.NewGuid().ToString("N");
-        using (var conn = Data.DatabaseHelper.GetConnection())
-        {
-            conn.Open();
-            using var cmd = new SqliteCommand("INSERT INTO Produits (Nom, PrixVente, PrixAchatCasier, TypeCasier, StockInitial) VALUES (@n, 500, 9000, 12, 10); SELECT last_insert_rowid();", conn);
-            cmd.Parameters.AddWithValue("@n", nom);
-            CaisseService.EnregistrerOptions((long)cmd.ExecuteScalar()!, new CaisseService.OptionsBar { ImagePath = photo });
-        }
+        long produit = Produit(nom, 500, 9000, 12, 10);
+        CaisseService.EnregistrerOptions(produit, new CaisseService.OptionsBar { ImagePath = photo });
         Assert.Equal(Path.Combine(PhotoProduit.Dossier, photo), CaisseService.Produits().Single(p => p.Nom == nom).CheminImage);
         PhotoProduit.Supprimer(photo);
         Assert.Null(CaisseService.Produits().Single(p => p.Nom == nom).CheminImage);
