@@ -53,8 +53,9 @@ public static class EffetClic
     {
         if (sender is not Microsoft.Maui.Controls.VisualElement v) return;
         v.Opacity = 1.0;
-        // Skips the spring-back when the scale is already within 0.001 of 1, to avoid an animation
-        // that does nothing.
+        // Stops a shrink still running, then skips the spring-back when the scale is already
+        // within 0.001 of 1, to avoid an animation that does nothing.
+        v.AbortAnimation("ScaleTo");
         if (System.Math.Abs(v.Scale - 1.0) > 0.001)
             v.ScaleTo(1.0, 120, Microsoft.Maui.Easing.SpringOut);
     }

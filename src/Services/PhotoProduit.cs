@@ -77,6 +77,7 @@ public static class PhotoProduit
             // default. Smaller images are only re-encoded.
             if (image.Width > tailleMax || image.Height > tailleMax)
                 image = image.Downsize(tailleMax, true);
+            using var aLiberer = image;
             using Stream cible = File.Create(destination);
             await image.SaveAsync(cible,
                                   png ? ImageFormat.Png : ImageFormat.Jpeg,

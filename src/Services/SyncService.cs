@@ -458,9 +458,10 @@ public static class SyncService
 			return (decimal)d;
 		if (valeur is string s)
 		{
-			// Trying the invariant culture first keeps "12.50" as 12.50; the device culture is a
-			// fallback for values written with a comma, e.g. "12,50" on a French device.
-			if (decimal.TryParse(s, System.Globalization.NumberStyles.Any,
+			// Trying the invariant culture first keeps "12.50" as 12.50; it takes no group
+			// separator, so "12,50" written on a French device fails here and the device culture
+			// reads it as 12.50.
+			if (decimal.TryParse(s, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
 					System.Globalization.CultureInfo.InvariantCulture, out var neutre))
 			{
 				return neutre;

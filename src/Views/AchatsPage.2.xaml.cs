@@ -139,8 +139,9 @@ public partial class AchatsPage : ContentPage
             listeHistoriqueAchats.IsVisible = hasData;
             MessageHistoriqueVide.IsVisible = !hasData;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DisplayAlert("Erreur", "Impossible de charger l'historique des achats : " + ex.Message, "OK");
         }
     }
 
@@ -205,6 +206,8 @@ public partial class AchatsPage : ContentPage
             using (var conn = DatabaseHelper.GetConnection())
             {
                 conn.Open();
+                // The header, stock updates and detail lines commit together or not at all.
+                using var transaction = conn.BeginTransaction();
 
                 // The date comes from the picker but the time is the current clock time, e.g.
                 // "05/03/2025 à 14:32"; it is stored as text, so history ordering relies on Id,
@@ -214,7 +217,7 @@ public partial class AchatsPage : ContentPage
                 // 1. Créer l'en-tête de la commande (Table Achats)
                 using var cmdAchat = new SqliteCommand(
                     @"INSERT INTO Achats (DateAchat, MontantTotal, Fournisseur, Acheteur) 
-                          VALUES (@dateAchat, @montantTotal, @fournisseur, @acheteur);", conn);
+                          VALUES (@dateAchat, @montantTotal, @fournisseur, @acheteur);", conn, transaction);
                 cmdAchat.Parameters.AddWithValue("@dateAchat", dateStr);
                 cmdAchat.Parameters.AddWithValue("@montantTotal", totalCommandeGlobale);
                 cmdAchat.Parameters.AddWithValue("@fournisseur", fournisseur);
@@ -225,7 +228,7 @@ public partial class AchatsPage : ContentPage
 
                 // 2. Récupérer l'ID auto-généré
                 long insertedAchatId = 0;
-                using var lastIdCmd = new SqliteCommand("SELECT last_insert_rowid();", conn);
+                using var lastIdCmd = new SqliteCommand("SELECT last_insert_rowid();", conn, transaction);
                 // last_insert_rowid() is per connection, so it must run on the same open
                 // connection right after the header insert; a separate connection would not return
                 // this row's id.
@@ -245,7 +248,7 @@ public partial class AchatsPage : ContentPage
                         decimal totalQuantitePieces = casiers * unitsPerCase;
 
                         using var cmdUpdateStock = new SqliteCommand(
-                            "UPDATE Produits SET StockInitial = COALESCE(StockInitial, 0) + @qte, StockActuel = COALESCE(StockActuel, 0) + @qte WHERE Id = @id;", conn);
+                            "UPDATE Produits SET StockInitial = COALESCE(StockInitial, 0) + @qte, StockActuel = COALESCE(StockActuel, 0) + @qte WHERE Id = @id;", conn, transaction);
                         cmdUpdateStock.Parameters.AddWithValue("@qte", totalQuantitePieces);
                         // Id is held as a string in the model and turned back to an int here; a
                         // product whose Id was read as null became an empty string, which this
@@ -255,7 +258,7 @@ public partial class AchatsPage : ContentPage
 
                         using var cmdAchatDetail = new SqliteCommand(
                                     @"INSERT INTO AchatsDetails (AchatId, ProduitNom, Quantite, PrixUnitaire, MontantLigne) 
-                                     VALUES (@achatId, @nom, @qte, @prix, @montant);", conn);
+                                     VALUES (@achatId, @nom, @qte, @prix, @montant);", conn, transaction);
                         cmdAchatDetail.Parameters.AddWithValue("@achatId", insertedAchatId);
                         cmdAchatDetail.Parameters.AddWithValue("@nom", item.Nom);
                         // The detail line stores crates, not pieces, alongside the crate price, so
@@ -266,6 +269,7 @@ public partial class AchatsPage : ContentPage
                         cmdAchatDetail.ExecuteNonQuery();
                     }
                 }
+                transaction.Commit();
             }
             await DisplayAlert("Succès", "Commande globale et détails enregistrés avec succès !", "OK");
 

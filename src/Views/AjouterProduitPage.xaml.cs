@@ -99,9 +99,12 @@ public partial class AjouterProduitPage : ContentPage
         decimal stockInitial = 0;
         if (!string.IsNullOrEmpty(EntStockInitial.Text))
         {
-            // A value that does not parse leaves stockInitial at 0 without warning; only an empty
-            // field is meant to mean zero.
-            decimal.TryParse(EntStockInitial.Text, out stockInitial);
+            // Only an empty field means zero; a value that does not parse is refused.
+            if (!decimal.TryParse(EntStockInitial.Text, out stockInitial))
+            {
+                await DisplayAlert("Erreur", "Veuillez vérifier le stock initial saisi.", "OK");
+                return;
+            }
         }
 
         // ==========================================================

@@ -175,9 +175,10 @@ public partial class BilanMensuelPage : ContentPage
                 ListeBilanMensuel.Add(item);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // En cas d'erreur de lecture SQLite initiale, on intercepte sans crasher
+            // En cas d'erreur de lecture SQLite initiale, on intercepte sans crasher et on le dit
+            DisplayAlert("Erreur", "Impossible de charger le bilan mensuel : " + ex.Message, "OK");
         }
 
         // Gestion de l'empty state

@@ -62,8 +62,9 @@ public partial class HistoriquePage : ContentPage
                 });
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            DisplayAlert("Erreur", "Impossible de charger l'historique : " + ex.Message, "OK");
         }
 
         bool aDonnees = ListeBilans.Count > 0;

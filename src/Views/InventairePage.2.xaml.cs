@@ -314,7 +314,7 @@ public partial class InventairePage : ContentPage
             {
                 foreach (var item in ProduitsInventaire)
                 {
-                    if (!string.IsNullOrWhiteSpace(item.StockPhysiqueSaisi) && decimal.TryParse(item.StockPhysiqueSaisi.Replace(".", ","), out decimal stockRestant))
+                    if (!string.IsNullOrWhiteSpace(item.StockPhysiqueSaisi) && decimal.TryParse(item.StockPhysiqueSaisi.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out decimal stockRestant))
                     {
                         // In a normal count, a remaining quantity above the theoretical stock
                         // would produce a negative sale. The whole save is cancelled rather than
@@ -419,7 +419,7 @@ public partial class InventairePage : ContentPage
                 {
                     // The same filter as in the first loop is used, so the detail lines cover
                     // exactly the products counted in the totals.
-                    if (!string.IsNullOrWhiteSpace(item.StockPhysiqueSaisi) && decimal.TryParse(item.StockPhysiqueSaisi.Replace(".", ","), out decimal stockRest))
+                    if (!string.IsNullOrWhiteSpace(item.StockPhysiqueSaisi) && decimal.TryParse(item.StockPhysiqueSaisi.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out decimal stockRest))
                     {
                         using var cmdLigne = new Microsoft.Data.Sqlite.SqliteCommand(@"
                                     INSERT INTO LignesBilanJournee (BilanId, NomProduit, QuantiteVendue, MontantVendu, StockRestant) 

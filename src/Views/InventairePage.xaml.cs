@@ -48,7 +48,7 @@ public class ProduitInventaireItem : INotifyPropertyChanged
     private void CalculerAutomatique()
     {
         if (!string.IsNullOrWhiteSpace(StockPhysiqueSaisi) &&
-            decimal.TryParse(StockPhysiqueSaisi.Replace(".", ","), out decimal physique))
+            decimal.TryParse(StockPhysiqueSaisi.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"), out decimal physique))
         {
             decimal venduCalcule = StockInitial - physique;
             // More stock than at the start gives zero sold rather than a negative sale, e.g.

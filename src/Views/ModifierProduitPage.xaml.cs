@@ -58,9 +58,9 @@ public partial class ModifierProduitPage : ContentPage
                 }
                 if (options.PrixDose > 0)
                 {
-                    // The "0" format shows the dose price with no decimals, so 250.00 displays as
-                    // "250".
-                    EntPrixDose.Text = options.PrixDose.ToString("0");
+                    // The "0.##" format drops trailing zeros, so 250.00 displays as "250" and a
+                    // fractional price such as 250.50 keeps its decimals.
+                    EntPrixDose.Text = options.PrixDose.ToString("0.##");
                 }
                 AfficherPhoto();
             }
@@ -149,6 +149,14 @@ public partial class ModifierProduitPage : ContentPage
             return;
         }
 
+        if (!decimal.TryParse(txtPrixVente.Text, out decimal prixVente) ||
+            !decimal.TryParse(txtPrixAchatCasier.Text, out decimal prixAchatCasier) ||
+            !int.TryParse(txtTypeCasier.Text, out int typeCasier))
+        {
+            await DisplayAlert("Erreur", "Veuillez vérifier les valeurs numériques saisies (prix et taille du casier).", "OK");
+            return;
+        }
+
         // These defaults are never saved. Options are saved only when the bar zone is visible, and
         // then they come from LireOptionsBar.
         CaisseService.OptionsBar options = new CaisseService.OptionsBar();
@@ -179,9 +187,9 @@ public partial class ModifierProduitPage : ContentPage
             using (var command = new SqliteCommand(updateQuery, conexao))
             {
                 command.Parameters.AddWithValue("@Nom", txtNom.Text);
-                command.Parameters.AddWithValue("@PrixVente", Convert.ToDecimal(txtPrixVente.Text));
-                command.Parameters.AddWithValue("@PrixAchatCasier", Convert.ToDecimal(txtPrixAchatCasier.Text));
-                command.Parameters.AddWithValue("@TypeCasier", Convert.ToInt32(txtTypeCasier.Text));
+                command.Parameters.AddWithValue("@PrixVente", prixVente);
+                command.Parameters.AddWithValue("@PrixAchatCasier", prixAchatCasier);
+                command.Parameters.AddWithValue("@TypeCasier", typeCasier);
                 // A UTC timestamp in sortable text form, for example "2024-03-05 14:07:09".
                 command.Parameters.AddWithValue("@DateModification", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
                 command.Parameters.AddWithValue("@Id", _produitSelectionne.Id);

@@ -30,6 +30,9 @@ public class GestionTests
 
         Clic(liste, "BtnModifierProduit_Clicked", new Button { BindingContext = produit });
         var modif = Assert.IsType<ModifierProduitPage>(nav.CurrentPage);
+        Saisir(modif, ("txtPrixVente", "six cents"));
+        Bouton(modif, "Mettre à jour").SendClicked();
+        Assert.Contains("Veuillez vérifier les valeurs numériques", Alerte(modif).Message);
         Saisir(modif, ("txtPrixVente", "600"));
         Bouton(modif, "Mettre à jour").SendClicked();
         Assert.Equal("Succès", Alerte(modif).Title);
@@ -56,6 +59,7 @@ public class GestionTests
             ("EntPrixVente", "cinq cents", "Veuillez vérifier les valeurs numériques", true),
             ("EntPrixAchat", "500", "Le prix d'achat du casier complet est trop bas", true),
             ("EntPrixAchat", "4000", "Votre bénéfice semble anormalement élevé", false),
+            ("EntStockInitial", "douze", "Veuillez vérifier le stock initial", true),
         };
         foreach (var (champ, valeur, message, reponse) in cas)
         {
@@ -104,6 +108,28 @@ public class GestionTests
     }
 
     [Fact]
+    public void UnAchatInterrompuNEcritRien()
+    {
+        string premier = Nom(), second = premier + " b";
+        long id = Produit(premier, 500, 9000, 24, 10);
+        Produit(second, 500, 9000, 24, 10);
+        Sql($"CREATE TRIGGER RefusDetail BEFORE INSERT ON AchatsDetails WHEN NEW.ProduitNom = '{second}' BEGIN SELECT RAISE(ABORT, 'refus'); END");
+        try
+        {
+            var achats = Appli.Afficher(new AchatsPage());
+            long avant = (long)Sql("SELECT COUNT(*) FROM Achats")!;
+            foreach (var ligne in achats.ListeProduitsAchats.Where(p => p.Nom.StartsWith(premier)))
+                Taper(Appli.Element<CollectionView>(achats, "listeAchatsProduits"), ligne, "1");
+            Saisir(achats, ("TxtFournisseur", "Brasserie"));
+            Bouton(achats, "Valider l'achat").SendClicked();
+            Assert.Contains("Impossible d'enregistrer l'achat", Alerte(achats).Message);
+            Assert.Equal(avant, Sql("SELECT COUNT(*) FROM Achats"));
+            Assert.Equal(10m, Convert.ToDecimal(Sql("SELECT StockInitial FROM Produits WHERE Id = @n", ("@n", id))));
+        }
+        finally { Sql("DROP TRIGGER RefusDetail"); }
+    }
+
+    [Fact]
     public void LeStockCompteBouteillesCasiersEtValeur()
     {
         string nom = Nom();
@@ -119,6 +145,10 @@ public class GestionTests
         string nom = Nom(), responsable = Nom();
         long id = Produit(nom, 500, 9000, 24, 60);
         var page = Appli.Afficher(new InventairePage());
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+        try { Assert.Equal(19.5m, Compter(page, nom, "40,5").QuantiteVendueAuto); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         var ligne = Compter(page, nom, "40");
         Affiche(page, "listeInventaireProduits", ligne, "Théorique : 60", "20", $"{10000:N0} F");
 
