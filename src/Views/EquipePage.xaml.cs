@@ -130,9 +130,9 @@ public partial class EquipePage : ContentPage
 			return;
 		}
 
-		var pin = await CaisseOutils.DemanderPinGerantAsync(this,
+		var gerant = await CaisseOutils.DemanderPinGerantAsync(this,
 		$"Retirer {membre.Nom} de l'équipe.");
-		if (pin is null) return;
+		if (gerant is null) return;
 
 		// The member is deactivated rather than deleted, so their past sales stay recorded.
 		CaisseService.DesactiverMembre(membre.Id);
@@ -144,9 +144,9 @@ public partial class EquipePage : ContentPage
 	{
 		if ((sender as BindableObject)?.BindingContext is not MembreEquipe membre) return;
 
-		var pin = await CaisseOutils.DemanderPinGerantAsync(this,
+		var gerant = await CaisseOutils.DemanderPinGerantAsync(this,
 		$"Changer le code PIN de {membre.Nom}.");
-		if (pin is null) return;
+		if (gerant is null) return;
 
 		var nouveau = await DisplayPromptAsync("Nouveau code PIN",
 		$"Nouveau code à 4 chiffres pour {membre.Nom} :", "Enregistrer", "Annuler",

@@ -172,9 +172,9 @@ public partial class ModifierProduitPage : ContentPage
             }
         }
 
-        using (var conexao = DatabaseHelper.GetConnection())
+        using (var connexion = DatabaseHelper.GetConnection())
         {
-            conexao.Open();
+            connexion.Open();
             string updateQuery = @"
                     UPDATE Produits 
                     SET Nom = @Nom, 
@@ -184,7 +184,7 @@ public partial class ModifierProduitPage : ContentPage
                         DateModification = @DateModification 
                     WHERE Id = @Id";
 
-            using (var command = new SqliteCommand(updateQuery, conexao))
+            using (var command = new SqliteCommand(updateQuery, connexion))
             {
                 command.Parameters.AddWithValue("@Nom", txtNom.Text);
                 command.Parameters.AddWithValue("@PrixVente", prixVente);

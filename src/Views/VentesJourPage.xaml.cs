@@ -53,11 +53,11 @@ public partial class VentesJourPage : ContentPage
         // cancelled.
         if (sender is not BindableObject obj || obj.BindingContext is not BeltaZo.Models.CommandeResume c)
             return;
-        var motif = await CaisseOutils.DemanderPinGerantAsync(this,
+        var gerant = await CaisseOutils.DemanderPinGerantAsync(this,
             $"Annuler la commande de {c.Heure} ({c.TotalTexte}) ?");
         // A null result means the PIN prompt was dismissed or refused; nothing is cancelled.
-        if (motif is null) return;
-        CaisseService.Annuler(c.Id, motif);
+        if (gerant is null) return;
+        CaisseService.Annuler(c.Id, gerant);
         Charger();
         // Fire-and-forget: the cancellation is already saved and shown locally, so the page does
         // not wait on the network.
