@@ -116,14 +116,14 @@ public partial class AppShellDesktop : Microsoft.Maui.Controls.Shell {
         LblLicence.TextColor = statut.Etat switch
         {
             Services.EtatLicence.Essai => Microsoft.Maui.Graphics.Color.FromArgb("#F59E0B"),
-            Services.EtatLicence.Active when statut.JoursRestants <= 3 => Microsoft.Maui.Graphics.Color.FromArgb("#F59E0B"),
+            Services.EtatLicence.Active when statut.JoursRestants <= Services.LicenceConfig.JoursAlerte => Microsoft.Maui.Graphics.Color.FromArgb("#F59E0B"),
             Services.EtatLicence.Active => Microsoft.Maui.Graphics.Color.FromArgb("#10B981"),
             _ => Microsoft.Maui.Graphics.Color.FromArgb("#DC2626"),
         };
 
         // Warns when three or fewer days remain before an online connection is required; the text
         // is always refreshed but shown only when alerting.
-        var alerter = statut.Autorise && statut.JoursAvantConnexion <= 3;
+        var alerter = statut.Autorise && statut.JoursAvantConnexion <= Services.LicenceConfig.JoursAlerte;
         LblAlerteConnexion.IsVisible = alerter;
         LblAlerteConnexion.Text = $"Connectez-vous à internet sous {statut.JoursAvantConnexion} jour(s)";
     }

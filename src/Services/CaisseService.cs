@@ -97,14 +97,13 @@ public static class CaisseService
     private static decimal Nombre(SqliteDataReader r, int i)
     {
         if (r.IsDBNull(i)) return 0m;
-        decimal v;
         // SQLite gives back integers as long, reals as double and text as string. Any other type,
         // or text that does not parse, reads as 0.
         return r.GetValue(i) switch
         {
             long l => l,
             double d => (decimal)d,
-            string s when decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v) => v,
+            string s when decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) => v,
             _ => 0m
         };
     }

@@ -56,7 +56,7 @@ public static class SyncService
 			long brut = Preferences.Default.Get(PrefDernierEnvoi, 0L);
 			// Zero means no successful send yet; the ticks were stored from UtcNow, hence the Utc
 			// kind.
-			return brut > 0 ? new DateTime(brut, DateTimeKind.Utc) : (DateTime?)null;
+			return brut > 0 ? new DateTime(brut, DateTimeKind.Utc) : null;
 		}
 	}
 

@@ -16,7 +16,7 @@ public partial class AbonnementPage : ContentPage
     {
         InitializeComponent();
         LblAppareilId.Text = IdentifiantAppareil.Obtenir();
-        LblTarif.Text = "Abonnement : à partir de 5 000 FCFA / mois (Basique, Pro ou Bar). " +
+        LblTarif.Text = $"Abonnement : {LicenceConfig.TexteTarif}. " +
                         "Payez, puis envoyez-nous votre identifiant : vous recevez votre code par WhatsApp.";
     }
 
@@ -53,7 +53,7 @@ public partial class AbonnementPage : ContentPage
 
         // The reminder is added only while the app is usable; with 3 days left before a required
         // connection it reads "sous 3 jour(s)".
-        if (s.Autorise && s.JoursAvantConnexion <= 3)
+        if (s.Autorise && s.JoursAvantConnexion <= LicenceConfig.JoursAlerte)
         {
             detail += $"\nPensez à vous connecter à internet sous {s.JoursAvantConnexion} jour(s).";
         }
@@ -176,7 +176,7 @@ public partial class AbonnementPage : ContentPage
     {
         try
         {
-            await Browser.Default.OpenAsync(new Uri("https://editeur.example/#formules"), BrowserLaunchMode.SystemPreferred);
+            await Browser.Default.OpenAsync(new Uri(LicenceConfig.LienPaiement), BrowserLaunchMode.SystemPreferred);
         }
         catch (Exception)
         {
@@ -193,7 +193,7 @@ public partial class AbonnementPage : ContentPage
             string texte = "Bonjour Digit'TI, je souhaite un code d'activation pour Digit'TI Maquis.\n" +
                            "Identifiant de mon appareil : " + LblAppareilId.Text;
             // The message is escaped so line breaks and accents survive in the query string.
-            string url = "https://wa.me/2250100000000?text=" + Uri.EscapeDataString(texte);
+            string url = $"https://wa.me/{LicenceConfig.WhatsAppSupport}?text=" + Uri.EscapeDataString(texte);
             await Browser.Default.OpenAsync(new Uri(url), BrowserLaunchMode.External);
         }
         catch (Exception)

@@ -62,8 +62,6 @@ public partial class AchatsPage : ContentPage
             // Each load creates the schema first if needed, so the page works on a fresh database.
             DatabaseHelper.InitializeDatabase();
             ListeProduitsAchats.Clear();
-            bool hasData = false;
-
             using (var conn = DatabaseHelper.GetConnection())
             {
                 conn.Open();
@@ -83,7 +81,7 @@ public partial class AchatsPage : ContentPage
                     });
                 }
             }
-            hasData = ListeProduitsAchats.Count > 0;
+            bool hasData = ListeProduitsAchats.Count > 0;
 
             // Branchement des événements de mise à jour dynamique individuelle
             foreach (var item in ListeProduitsAchats)
@@ -115,7 +113,6 @@ public partial class AchatsPage : ContentPage
         {
             DatabaseHelper.InitializeDatabase();
             ListeHistoriqueAchats.Clear();
-            bool hasData = false;
             using (var conn = DatabaseHelper.GetConnection())
             {
                 conn.Open();
@@ -134,7 +131,7 @@ public partial class AchatsPage : ContentPage
                     });
                 }
             }
-            hasData = ListeHistoriqueAchats.Count > 0;
+            bool hasData = ListeHistoriqueAchats.Count > 0;
             listeHistoriqueAchats.ItemsSource = ListeHistoriqueAchats;
             listeHistoriqueAchats.IsVisible = hasData;
             MessageHistoriqueVide.IsVisible = !hasData;
@@ -227,12 +224,11 @@ public partial class AchatsPage : ContentPage
                 cmdAchat.ExecuteNonQuery();
 
                 // 2. Récupérer l'ID auto-généré
-                long insertedAchatId = 0;
                 using var lastIdCmd = new SqliteCommand("SELECT last_insert_rowid();", conn, transaction);
                 // last_insert_rowid() is per connection, so it must run on the same open
                 // connection right after the header insert; a separate connection would not return
                 // this row's id.
-                insertedAchatId = (long)lastIdCmd.ExecuteScalar();
+                long insertedAchatId = (long)lastIdCmd.ExecuteScalar();
 
                 // 3. Boucler sur chaque article saisi pour l'insérer dans la table détail (AchatsDetails)
                 foreach (var item in ListeProduitsAchats)

@@ -24,7 +24,7 @@ public partial class AjouterProduitPage : ContentPage
         try
         {
             // A null result means the user cancelled; the previous photo is kept.
-            string? fichier = await PhotoProduit.ObtenirAsync(appareilPhoto, 700, false);
+            string? fichier = await PhotoProduit.ObtenirAsync(appareilPhoto);
             if (fichier == null) return;              // annulé par l'utilisateur
             _photo = fichier;
             AfficherPhoto();

@@ -168,7 +168,7 @@ public partial class BilanMensuelPage : ContentPage
             }
 
             // 4. Alimenter la collection finale triée par date décroissante
-            foreach (var item in _dictionnaireStats.Values.OrderByDescending(x => x.CleTri).ToList())
+            foreach (var item in _dictionnaireStats.Values.OrderByDescending(x => x.CleTri))
             {
                 // The list is cleared and refilled instead of replaced, because the CollectionView
                 // stays bound to this same collection instance.

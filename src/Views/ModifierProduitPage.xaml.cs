@@ -43,7 +43,7 @@ public partial class ModifierProduitPage : ContentPage
             // Bar options are keyed by a numeric id, but Id is text. A product whose Id does not
             // parse as a long shows the bar zone with no saved options loaded, and its options are
             // never saved.
-            if (long.TryParse(_produitSelectionne.Id?.ToString(), out long idProduit))
+            if (long.TryParse(_produitSelectionne.Id, out long idProduit))
             {
                 CaisseService.Initialiser();
                 var options = CaisseService.LireOptions(idProduit);
@@ -76,7 +76,7 @@ public partial class ModifierProduitPage : ContentPage
     {
         try
         {
-            string? chemin = await PhotoProduit.ObtenirAsync(appareilPhoto, 700, false);
+            string? chemin = await PhotoProduit.ObtenirAsync(appareilPhoto);
             if (chemin == null)
             {
                 return;
@@ -199,7 +199,7 @@ public partial class ModifierProduitPage : ContentPage
         }
 
         // Enregistrement des options de la caisse du bar
-        if (ZoneBar.IsVisible && long.TryParse(_produitSelectionne.Id?.ToString(), out long idProduit))
+        if (ZoneBar.IsVisible && long.TryParse(_produitSelectionne.Id, out long idProduit))
         {
             CaisseService.EnregistrerOptions(idProduit, options);
         }

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using BeltaZo.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Controls;
-using DbConnection = System.Data.Common.DbConnection;
 
 namespace BeltaZo.Views;
 
@@ -63,8 +62,8 @@ public partial class ProduitsPage : ContentPage
             // The list and the empty message share grid row 1, so exactly one is shown. An empty
             // table shows the message, and if either named view is absent its toggle is skipped.
             var possede = ListeProduits.Count > 0;
-            if (FindByName("listeProduits") is View produitsView) produitsView.IsVisible = possede;
-            if (FindByName("MessageVide") is View messageVide) messageVide.IsVisible = !possede;
+            listeProduits.IsVisible = possede;
+            MessageVide.IsVisible = !possede;
         }
         catch (Exception ex)
         {
