@@ -2,7 +2,7 @@ using System;
 
 namespace BeltaZo.Models
 {
-    // 1. Classe de base pour les propriétés communes et la synchronisation
+    // Classe de base pour les propriétés communes et la synchronisation
     public abstract class BaseModel
     {
         /// <summary>
@@ -22,7 +22,7 @@ namespace BeltaZo.Models
     }
 
 
-    // 4. Modèle des Produits (Marchandises)
+    // Modèle des Produits (Marchandises)
     public class ProduitModel : BaseModel
     {
         public string Nom { get; set; } = string.Empty;
@@ -34,7 +34,7 @@ namespace BeltaZo.Models
         public int TypeCasier { get; set; }         // 6, 12, 24 ou 32
         public decimal StockInitial { get; set; }   // Stock physique au démarrage
     }
-    // 5. Modèle de la Vente
+    // Modèle de la Vente
     public class VenteModel : BaseModel
     {
         public string ProduitId { get; set; } = string.Empty;
@@ -42,7 +42,7 @@ namespace BeltaZo.Models
         public decimal MontantTotal { get; set; }        // Montant généré par la vente
     }
 
-    // 6. Modèle de l'Achat (Approvisionnement fournisseur)
+    // Modèle de l'Achat (Approvisionnement fournisseur)
     public class AchatModel : BaseModel
     {
         public string ProduitId { get; set; } = string.Empty;

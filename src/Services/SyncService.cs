@@ -11,7 +11,7 @@ using Microsoft.Maui.Storage;
 namespace BeltaZo.Services;
 
 /// <summary>
-/// Envoi des données du maquis à Digit'TI pour le suivi à distance (FO-314/FO-351).
+/// Envoi des données du maquis à Digit'TI pour le suivi à distance.
 ///
 /// La tablette envoie le catalogue, les journalières, les achats et la caisse qui ont changé depuis
 /// le dernier envoi, si la licence le permet. Le curseur n'est avancé qu'après la confirmation du
@@ -126,7 +126,7 @@ public static class SyncService
 			// When nothing changed, one empty batch is still posted, so the server still gets a
 			// request and the last-send time and status message are updated.
 			if (lots.Count == 0)
-				lots.Add(new List<KeyValuePair<string, string>>()); // Un envoi vide sert de présence (FO-327).
+				lots.Add(new List<KeyValuePair<string, string>>()); // Un envoi vide sert de présence.
 
 			foreach (var lot in lots)
 			{
@@ -138,7 +138,7 @@ public static class SyncService
 
 				if (reponse.StatusCode == HttpStatusCode.Forbidden)
 				{
-					// Le patron a coupé le suivi côté Digit'TI (FO-314). On arrête les
+					// Le patron a coupé le suivi côté Digit'TI. On arrête les
 					// tentatives et on le dit sur le tableau de bord.
 					Preferences.Default.Set(PrefPause, DateTime.UtcNow.AddMinutes(30).Ticks);
 					var message = await LireMessageAsync(reponse, "Suivi à distance non activé.");
@@ -210,7 +210,7 @@ public static class SyncService
 	}
 
 	/// <summary>
-	/// Le code à six chiffres à transmettre au patron (FO-318), prêt à afficher.
+	/// Le code à six chiffres à transmettre au patron, prêt à afficher.
 	/// </summary>
 	public static async Task<(string? Code, string Message)> DemanderCodePatronAsync()
 	{
@@ -240,7 +240,7 @@ public static class SyncService
 	}
 
 	/// <summary>
-	/// "Déconnecter tous les téléphones" (FO-340) : demande au serveur de révoquer l'accès
+	/// "Déconnecter tous les téléphones" : demande au serveur de révoquer l'accès
 	/// de chaque téléphone appairé à la licence.
 	/// </summary>
 	public static async Task<(bool Ok, string Message)> DeconnecterTelephonesAsync()
@@ -299,7 +299,7 @@ public static class SyncService
 			// fails, so the state key never disappears.
 			documents["etat"] = JsonSerializer.Serialize(new { catalogue }, Json);
 
-			// L'identité de l'établissement (FO-325), si elle est renseignée.
+			// L'identité de l'établissement, si elle est renseignée.
 			var etab = EtablissementService.Lire();
 			if (etab.EstRenseigne)
 			{

@@ -32,7 +32,7 @@ public partial class AchatsPage : ContentPage
             totalCasiers += item.QuantiteCasiersSaisie ?? 0;
         }
 
-        // ✅ Mise à jour chirurgicale via le nom déclaré dans le XAML
+        // Mise à jour via le nom déclaré dans le XAML
         LblTotalCommande.Text = $"{sousTotal:N0} F";
         // Zero and one take the singular ("0 casier", "1 casier"); two and more take the plural.
         LblNbCasiers.Text = totalCasiers <= 1 ? $"{totalCasiers} casier" : $"{totalCasiers} casiers";
@@ -65,7 +65,7 @@ public partial class AchatsPage : ContentPage
             using (var conn = DatabaseHelper.GetConnection())
             {
                 conn.Open();
-                // ✅ Utilise PrixAchatCasier et TypeCasier
+                // Utilise PrixAchatCasier et TypeCasier
                 using var cmd = new SqliteCommand(
                     "SELECT Id, Nom, PrixAchatCasier, TypeCasier FROM Produits WHERE EstSupprime = 0 ORDER BY Nom ASC;", conn);
                 using var reader = cmd.ExecuteReader();
@@ -236,7 +236,7 @@ public partial class AchatsPage : ContentPage
                     int casiers = item.QuantiteCasiersSaisie ?? 0;
                     if (casiers > 0)
                     {
-                        // ✅ Mise à jour du Stock Initial ET du Stock Actuel
+                        // Mise à jour du Stock Initial ET du Stock Actuel
                         int unitsPerCase = item.TypeCasier > 0 ? item.TypeCasier : 1;
                         // Stock is kept in pieces, not crates: e.g. 3 crates of a TypeCasier 24
                         // product add 72 to both StockInitial and StockActuel. A TypeCasier of 0
