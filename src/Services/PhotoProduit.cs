@@ -55,9 +55,9 @@ public static class PhotoProduit
             // the first stream has already been read.
             if (!await EnregistrerReduiteAsync(source, destination, tailleMax, png))
             {
-                using Stream troisieme = await photo.OpenReadAsync();
+                using Stream deuxieme = await photo.OpenReadAsync();
                 using var cible = File.Create(destination);
-                await troisieme.CopyToAsync(cible);
+                await deuxieme.CopyToAsync(cible);
             }
         }
         return nom;
@@ -69,9 +69,8 @@ public static class PhotoProduit
     {
         try
         {
-            Microsoft.Maui.Graphics.IImage? image = null;
             var service = new W2DImageLoadingService();
-            image = service.FromStream(source);
+            Microsoft.Maui.Graphics.IImage? image = service.FromStream(source);
             if (image == null) return false;
             // Keeps the aspect ratio so the longer side is at most tailleMax, 700 pixels by
             // default. Smaller images are only re-encoded.
